@@ -218,11 +218,12 @@ namespace pculib
             char [] splitchars = {'\"'};
             string [] finalstring;
 
-            // Only the first two comma-separated parts are read. A name without a comma makes
-            // index 1 throw, and nothing here catches it.
+            // The first comma-separated part is the assembly name; the version is read from the
+            // part that starts with Version=, wherever it stands. A name without one leaves
+            // restversion null, so its Split throws, and nothing here catches it.
             keynameparts = valuename.Split(splitchar);
             majorversion = keynameparts[0];
-            restversion = keynameparts[1];
+            restversion = Array.Find(keynameparts, part => part.StartsWith("Version=", StringComparison.OrdinalIgnoreCase));
             if (majorversion != "Microsoft.Office.Interop.MSProject")
             {
                 return RET_ERROR;
