@@ -21,7 +21,6 @@ namespace pculib
         {
             Registry.LocalMachine.DeleteSubKeyTree(Uninstall, false);
             Registry.CurrentUser.DeleteSubKeyTree(Addins, false);
-            Registry.ClassesRoot.DeleteSubKeyTree(Global, false);
         }
 
         private static void AddAddin(string progId, string dll)
