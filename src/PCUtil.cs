@@ -104,6 +104,7 @@ namespace pculib
                 // The value is written as a DWORD 0, which gives the add-in the CommandLineSafe
                 // entry that checkAddins reports as missing.
                 newSubKey.SetValue("CommandLineSafe", 0);
+                newSubKey.Close();
             }
         }
 
@@ -131,11 +132,13 @@ namespace pculib
             {
                 RegistryKey key = Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall");
                 string[] subkeynames = key.GetSubKeyNames();
+                key.Close();
 
                 foreach (string subkeyname in subkeynames)
                 {
                     RegistryKey subkey = Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + subkeyname);
                     object displyname = subkey.GetValue("DisplayName");
+                    subkey.Close();
                     if (displyname != null)
                     {
                         string name = displyname.ToString();
@@ -164,11 +167,13 @@ namespace pculib
             {
                 RegistryKey key = Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall");
                 string[] subkeynames = key.GetSubKeyNames();
+                key.Close();
 
                 foreach (string subkeyname in subkeynames)
                 {
                     RegistryKey subkey = Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + subkeyname);
                     object displyname = subkey.GetValue("DisplayName");
+                    subkey.Close();
                     if (displyname != null)
                     {
                         string name = displyname.ToString();
@@ -251,7 +256,8 @@ namespace pculib
             string addinInformation = "";
 
             RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Office\MS Project\Addins");
-            string [] subkeynames = key.GetSubKeyNames();
+            // A user without the Addins key has no add-ins, so the result is an empty string.
+            string [] subkeynames = key == null ? new string[0] : key.GetSubKeyNames();
 
             foreach (string subkeyname in subkeynames)
             {
@@ -261,9 +267,8 @@ namespace pculib
 
                 String addinKeyname = @"Software\Microsoft\Office\MS Project\Addins\" + subkeyname;
                 RegistryKey addinkey = Registry.CurrentUser.OpenSubKey(addinKeyname);
-                // A missing FriendlyName makes ToString throw, and there is no catch in this
-                // method.
-                string friendlyname = addinkey.GetValue("FriendlyName").ToString();
+                // A missing FriendlyName is shown as an empty name.
+                string friendlyname = addinkey.GetValue("FriendlyName", "").ToString();
                 addinInformation += "Found Addin: " + friendlyname + "\r\n";
 
                 object cmdLineSafe = addinkey.GetValue("CommandLineSafe");
@@ -280,9 +285,10 @@ namespace pculib
                 {
                     string objectCLSID = objectkey.GetValue("").ToString();
                     // The InprocServer32 default value is the path to the add-in's DLL, which
-                    // File.Exists then checks.
+                    // File.Exists then checks; without that subkey the location is empty and the
+                    // add-in is reported as not found.
                     RegistryKey classkey = Registry.ClassesRoot.OpenSubKey(@"CLSID\" + objectCLSID + "\\InprocServer32");
-                    string classLocation = classkey.GetValue("").ToString();
+                    string classLocation = classkey == null ? "" : classkey.GetValue("").ToString();
                     addinInformation += "Location: " + classLocation + "\r\n";
                     if (!File.Exists(classLocation)) {
                         addinInformation += "The Addin was not found on the disk and should be uninstalled!\r\n";

@@ -66,6 +66,7 @@ namespace pculib
         [Fact]
         public void CheckAddinsReportsWhatIsWrongWithEachAddin()
         {
+            Assert.Equal("", util.checkAddins());
             Registry.CurrentUser.CreateSubKey(Addins);
             Assert.Equal("", util.checkAddins());
 
@@ -73,11 +74,13 @@ namespace pculib
             string present = Path.GetTempFileName();
             AddAddin("Gone.Connect", gone);
             AddAddin("Present.Connect", present);
+            Registry.CurrentUser.CreateSubKey(Addins + @"\Nameless.Connect");
             string report = util.checkAddins();
 
             Assert.Contains("Found Addin: Gone.Connect\r\n" + MissingLine + "Location: " + gone + "\r\n" + NotOnDiskLine, report);
             Assert.Contains("Found Addin: Present.Connect\r\n" + MissingLine + "Location: " + present + "\r\n", report);
             Assert.DoesNotContain(present + "\r\n" + NotOnDiskLine, report);
+            Assert.Contains("Found Addin: \r\n" + MissingLine, report);
             File.Delete(present);
         }
 
