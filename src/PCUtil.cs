@@ -113,17 +113,17 @@ namespace pculib
         {
             // Returns 0 if either edition is found. Error and not-found results from both checks
             // collapse into 1, so RET_ERROR never reaches the caller.
-            if (checkForProj2003() == 0)
+            if (checkForProj2003() == RET_MATCH)
             {
-                return 0;
+                return RET_MATCH;
             }
             
-            if (checkForProj2007() == 0)
+            if (checkForProj2007() == RET_MATCH)
             {
-                return 0;
+                return RET_MATCH;
             }
 
-            return 1;
+            return RET_MISMATCH;
         }
 
         public int checkForProj2003() {
@@ -146,7 +146,7 @@ namespace pculib
                         // the only ones that count.
                         if (name == "Microsoft Office Project Standard 2003" || name == "Microsoft Office Project Professional 2003")
                         {
-                            return 0;
+                            return RET_MATCH;
                         }
                     }
                 }
@@ -181,7 +181,7 @@ namespace pculib
                         // the only ones that count.
                         if (name == "Microsoft Office Project Standard 2007" || name == "Microsoft Office Project Professional 2007")
                         {
-                            return 0;
+                            return RET_MATCH;
                         }
                     }
                 }

@@ -42,15 +42,15 @@ namespace pculib
         public void EditionsCountOnlyExactDisplayNames()
         {
             Assert.Equal(PCUtil.RET_ERROR, util.checkForProj2003());
-            Assert.Equal(1, util.checkForAtLeastProj2003());
+            Assert.Equal(PCUtil.RET_MISMATCH, util.checkForAtLeastProj2003());
 
             Registry.LocalMachine.CreateSubKey(Uninstall + @"\A").SetValue("DisplayName", "Microsoft Office Project Professional 2007 SP1");
             Assert.Equal(PCUtil.RET_MISMATCH, util.checkForProj2007());
 
             Registry.LocalMachine.CreateSubKey(Uninstall + @"\B").SetValue("DisplayName", "Microsoft Office Project Professional 2007");
-            Assert.Equal(0, util.checkForProj2007());
+            Assert.Equal(PCUtil.RET_MATCH, util.checkForProj2007());
             Assert.Equal(PCUtil.RET_MISMATCH, util.checkForProj2003());
-            Assert.Equal(0, util.checkForAtLeastProj2003());
+            Assert.Equal(PCUtil.RET_MATCH, util.checkForAtLeastProj2003());
         }
 
         [Fact]
