@@ -84,10 +84,7 @@ namespace pculib
         public Microsoft.Office.Interop.MSProject.Application LaunchProject() {
 
 
-            Microsoft.Office.Interop.MSProject.Application app;
-            app = launchProjectViaProcess();
-
-            return app;
+            return launchProjectViaProcess();
         }
 
         public void applySPACommandLineSafePatch()
