@@ -214,7 +214,7 @@ namespace pculib
             // Microsoft.Office.Interop.MSProject,Culture="neutral",PublicKeyToken="71e9bce111e9429c",Version="11.0.0.0",ProcessorArchitecture="msil"
             // Microsoft.Office.Interop.MSProject,Culture="neutral",PublicKeyToken="71e9bce111e9429c",Version="11.0.0.0",ProcessorArchitecture="msil"
 
-            string majorversion, restversion;
+            string assemblyname, versionpart;
             string [] keynameparts;
             char [] splitchar = {','};
             char [] splitchars = {'\"'};
@@ -222,15 +222,15 @@ namespace pculib
 
             // The first comma-separated part is the assembly name; the version is read from the
             // part that starts with Version=, wherever it stands. A name without one leaves
-            // restversion null, so its Split throws, and nothing here catches it.
+            // versionpart null, so its Split throws, and nothing here catches it.
             keynameparts = valuename.Split(splitchar);
-            majorversion = keynameparts[0];
-            restversion = Array.Find(keynameparts, part => part.StartsWith("Version=", StringComparison.OrdinalIgnoreCase));
-            if (majorversion != "Microsoft.Office.Interop.MSProject")
+            assemblyname = keynameparts[0];
+            versionpart = Array.Find(keynameparts, part => part.StartsWith("Version=", StringComparison.OrdinalIgnoreCase));
+            if (assemblyname != "Microsoft.Office.Interop.MSProject")
             {
                 return RET_ERROR;
             }
-            finalstring = restversion.Split(splitchars);
+            finalstring = versionpart.Split(splitchars);
             if (finalstring[1].StartsWith("11."))
             {
                 return PIA_PROJECT_VERSION_11;
